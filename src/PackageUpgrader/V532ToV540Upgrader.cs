@@ -106,7 +106,7 @@ public class V532ToV540Upgrader : UpgraderBase
         var dynamicPckFile = "PackageUpgrader." + version + "." + version + timeToRun + ".txt";
         LogSqlScript("Running SQL script - " + version + timeToRun);
         var scriptOriginal = EmbeddedResourceFileReader.ReadAllText(dynamicPckFile);
-        var scriptList = scriptOriginal.Split(Environment.NewLine).ToList();
+        var scriptList = scriptOriginal.ReplaceLineEndings().Split(Environment.NewLine).ToList();
         for (var i = scriptList.Count - 1; i >= 0; i--)
         {
             if (scriptList[i].StartsWith("--")) // Remove comment for each line.

@@ -88,7 +88,7 @@ namespace PackageUpgrader.V522ToV523
         {
             string resourceName = $"PackageUpgrader.{version}.{version}{timeToRun}.txt";
             LogSqlScript("Running SQL script - " + version + timeToRun);
-            var sqlScript = EmbeddedResourceFileReader.ReadAllText(resourceName).Split(Environment.NewLine);
+            var sqlScript = EmbeddedResourceFileReader.ReadAllText(resourceName).ReplaceLineEndings().Split(Environment.NewLine);
             List<string> _line = sqlScript.ToList();
             //Removing all the comments 
             for (int i = _line.Count - 1; i >= 0; i--)
