@@ -4,10 +4,10 @@ using Profitbase.Invision.Packaging.Upgrade;
 namespace PackageUpgrader.V525ToV526
 {
     [PackageUpgrade("5.2.5", "5.2.6")]
-    public class V526ToV527Upgrader : UpgraderBase
+    public class V525ToV526Upgrader : UpgraderBase
     {
         private string version = "V525ToV526";
-        public V526ToV527Upgrader(IUpgradeService upgradeService)
+        public V525ToV526Upgrader(IUpgradeService upgradeService)
            : base(upgradeService) { }
 
         protected override async Task ExecuteAsync(ModulePackage package)
