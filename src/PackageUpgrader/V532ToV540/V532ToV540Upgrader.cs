@@ -88,9 +88,9 @@ public class V532ToV540Upgrader : UpgraderBase
             }
         }
 
-        foreach (var solutionObject in viewMaterializationOrder)
+        foreach (var viewName in viewMaterializationOrder)
         {
-            await _upgradeService.MaterializeViewAsync(solutionObject);
+            await _upgradeService.MaterializeViewAsync(viewName);
             if (++counter % 10 == 0)
             {
                 LogProgressMaterializeObjects($"Materializing Package configuration {counter} / {package.SolutionObjects.Count} ");
@@ -103,9 +103,9 @@ public class V532ToV540Upgrader : UpgraderBase
 
     private async Task RunSQLScript(string timeToRun)
     {
-        var dynamicPckFile = "PackageUpgrader." + version + "." + version + timeToRun + ".txt";
+        var resourceName = "PackageUpgrader." + version + "." + version + timeToRun + ".txt";
         LogSqlScript("Running SQL script - " + version + timeToRun);
-        var scriptOriginal = EmbeddedResourceFileReader.ReadAllText(dynamicPckFile);
+        var scriptOriginal = EmbeddedResourceFileReader.ReadAllText(resourceName);
         var scriptList = scriptOriginal.ReplaceLineEndings().Split(Environment.NewLine).ToList();
         for (var i = scriptList.Count - 1; i >= 0; i--)
         {
