@@ -88,14 +88,13 @@ namespace PackageUpgrader.V527ToV528
         {
             string resourceName = $"PackageUpgrader.{version}.{version}{timeToRun}.txt";
             LogSqlScript("Running SQL script - " + version + timeToRun);
-            var sqlScript = EmbeddedResourceFileReader.ReadAllText(resourceName).ReplaceLineEndings().Split(Environment.NewLine);
-            List<string> _line = sqlScript.ToList();
+            var lines = EmbeddedResourceFileReader.ReadAllText(resourceName).ReplaceLineEndings().Split(Environment.NewLine).ToList();
             //Removing all the comments 
-            for (int i = _line.Count - 1; i >= 0; i--)
+            for (int i = lines.Count - 1; i >= 0; i--)
             {
-                if (_line[i].StartsWith("--")) _line.RemoveAt(i);
+                if (lines[i].StartsWith("--")) lines.RemoveAt(i);
             }
-            var sqlScriptBlocks = string.Join(Environment.NewLine, _line).Split(new string[] { "#GO#" }, StringSplitOptions.RemoveEmptyEntries);
+            var sqlScriptBlocks = string.Join(Environment.NewLine, lines).Split(new string[] { "#GO#" }, StringSplitOptions.RemoveEmptyEntries);
             int scriptCounter = 0;
             foreach (var sqlScriptBlock in sqlScriptBlocks)
             {
