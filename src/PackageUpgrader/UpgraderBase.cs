@@ -66,17 +66,17 @@ public abstract class UpgraderBase
     /// </summary>
     protected virtual async Task<ModulePackage> BeginExecuteAsync()
     {
-        var dynamicPckFile = GetPbPckFileName(GetType().Namespace!);
-        if (string.IsNullOrEmpty(dynamicPckFile))
+        var pbPckFileName = GetPbPckFileName(GetType().Namespace!);
+        if (string.IsNullOrEmpty(pbPckFileName))
         {
             throw new Exception("Required .pbpck file not set.");
         }
-        using var packageAsyncStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(dynamicPckFile);
-        if (packageAsyncStream == null)
+        using var packageStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(pbPckFileName);
+        if (packageStream == null)
         {
             throw new Exception("Unable to create stream from .pbpck file.");
         }
-        var package = _upgradeService.LoadPackageFromPbPckFile(packageAsyncStream);
+        var package = _upgradeService.LoadPackageFromPbPckFile(packageStream);
         await _upgradeService.BeginAsync(package);
         return package;
     }
